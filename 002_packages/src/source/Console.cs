@@ -626,7 +626,7 @@ internal static class NavyConsole
             }
             if (Port < 1 || Port > 65535) throw new ArgumentException("Invalid control port.");
             if (SmokePath != null && Port == 9877) throw new ArgumentException("UI tests require a separate test port.");
-            string identity = System.Security.Principal.WindowsIdentity.GetCurrent().User.Value;
+            string identity = Environment.UserName;
             bool created;
             using (new Mutex(true, "Local\\caldeZa.Navy.Console." + identity + (SmokePath == null ? "" : ".test"), out created))
             {
