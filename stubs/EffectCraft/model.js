@@ -68,7 +68,8 @@ function open(data, options) {
     const c = compById(it.comp), t = it.timeSpan || { kind: 'Comp' };
     return t.kind === 'WorkArea' ? [c.workAreaStart, c.workAreaStart + c.workAreaDuration] : t.kind === 'Custom' ? [t.start, t.end] : [0, c.duration];
   };
-  const frames = it => { const [a, b] = span(it); return Math.round((b - a) * (it.frameRate || compById(it.comp).frameRate)); };
+  const fps = it => it.frameRate || compById(it.comp).frameRate;
+  const frames = it => { const [a, b] = span(it); return Math.round((b - a) * fps(it)); };
   const queueItem = (index) => { const it = data.renderQueue[index - 1]; if (!it) throw new Error('No render queue item ' + index); return it; };
   function render(it, index) {
     const c = compById(it.comp), [a, b] = span(it), n = frames(it), out = path.resolve(it.output);
@@ -79,7 +80,7 @@ function open(data, options) {
     }
     fs.mkdirSync(path.dirname(out), { recursive: true });
     if (it.format === 'wav') ffmpeg([...audioGraph(c, a, b, rate, layout, 0), out]);
-    else ffmpeg(['-f', 'lavfi', '-i', `testsrc2=s=${c.width}x${c.height}:r=${it.frameRate || c.frameRate}:d=${n / (it.frameRate || c.frameRate)}`,
+    else ffmpeg(['-f', 'lavfi', '-i', `testsrc2=s=${c.width}x${c.height}:r=${fps(it)}:d=${n / fps(it)}`,
       ...(it.audio === 'On' ? audioGraph(c, a, b, rate, layout, 1) : []), '-map', '0:v', '-frames:v', String(n), '-c:v', 'prores_ks', out]);
     return { index, status: 'Done', frames: n };
   }
@@ -89,7 +90,7 @@ function open(data, options) {
       return { index: i + 1, render: !!it.render, comp: it.comp, compName: c.name, frames: frames(it), width: c.width, height: c.height,
         outputModules: it.outputModules || 1, output: { format: it.format, audio: it.audio || 'Off', path: it.output },
         settings: { field_render: it.fieldRender || 'Off', pulldown: it.pulldown || 'Off', time_span: { kind: (it.timeSpan || { kind: 'Comp' }).kind, start: a * UNITS, end: b * UNITS },
-          frame_rate: it.frameRate || c.frameRate, skip_existing: !!it.skipExisting } };
+          frame_rate: fps(it), skip_existing: !!it.skipExisting } };
     }) }),
     'renderQueue.setRender': p => { queueItem(p.index).render = !!p.render; return {}; },
     'renderQueue.setRenderSettings': p => {
