@@ -49,6 +49,7 @@ internal static class NavyConsole
         private long comp;
         private long[] layers = new long[0];
         private bool hotkey, busy, loading, closing;
+        private bool startShowPassed; // Application.Run's first show, held back for --resident, has passed.
         private TcpListener launcher;
         private int scope;
         // Prevent an abandoned asynchronous catalog-read from closing the window after a
@@ -194,7 +195,8 @@ internal static class NavyConsole
 
         protected override void SetVisibleCore(bool value)
         {
-            base.SetVisibleCore(value && (ShowOnStart || IsHandleCreated));
+            base.SetVisibleCore(value && (ShowOnStart || startShowPassed));
+            if (value) startShowPassed = true;
         }
 
         protected override void OnLoad(EventArgs e)
