@@ -80,8 +80,11 @@ function open(data, options) {
     }
     fs.mkdirSync(path.dirname(out), { recursive: true });
     if (it.format === 'wav') ffmpeg([...audioGraph(c, a, b, rate, layout, 0), out]);
-    else ffmpeg(['-f', 'lavfi', '-i', `testsrc2=s=${c.width}x${c.height}:r=${fps(it)}:d=${n / fps(it)}`,
-      ...(it.audio === 'On' ? audioGraph(c, a, b, rate, layout, 1) : []), '-map', '0:v', '-frames:v', String(n), '-c:v', 'prores_ks', out]);
+    // The test source from a (its clock reads a on the first frame; -ss 0 would start it a frame late), in a movie
+    // timescale that holds whole frames, so that each block's movie carries its exact duration.
+    else ffmpeg([...(a > 0 ? ['-ss', String(a)] : []), '-f', 'lavfi', '-i', `testsrc2=s=${c.width}x${c.height}:r=${fps(it)}:d=${b + 1 / fps(it)}`,
+      ...(it.audio === 'On' ? audioGraph(c, a, b, rate, layout, 1) : []), '-map', '0:v', '-frames:v', String(n), '-c:v', 'prores_ks',
+      '-movie_timescale', String(Math.round(fps(it) * 1000)), out]);
     return { index, status: 'Done', frames: n };
   }
   const commands = {
