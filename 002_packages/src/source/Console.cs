@@ -436,8 +436,8 @@ internal static class NavyConsole
                 object result = Command("script.run", Map("code", ApplyScript(effect, comp, layers), "name", "Navy Console"));
                 if (!object.Equals(Get(result, "ok"), true))
                     throw new IOException(Str(Get(Get(result, "error"), "message")));
-                recent.Remove(effect.Key); recent.Insert(0, effect.Key);
-                recent = recent.Take(20).ToList();
+                List<string> next = new List<string>(recent); next.Remove(effect.Key); next.Insert(0, effect.Key);
+                recent = next.Take(20).ToList();
                 try { SaveSetting("consoleRecent", recent.ToArray()); } catch {}
                 return result;
             }, delegate { busy = false; Hide(); if (SmokePath != null) FinishSmoke(null); },
@@ -564,7 +564,8 @@ internal static class NavyConsole
     internal static object Command(string id, object parameters, int receiveTimeout = 8000) { return Request("engine.execute", Map("command", id, "params", parameters), receiveTimeout); }
     internal static object ReadSetting(string key, object fallback)
     {
-        try { object r = Command("script.settings.get", Map("section", "Navy", "key", key), 8000); if (object.Equals(Get(r, "have"), true)) return Json.DeserializeObject(Str(Get(r, "value"))); }
+        object r = Command("script.settings.get", Map("section", "Navy", "key", key), 8000);
+        try { if (object.Equals(Get(r, "have"), true)) return Json.DeserializeObject(Str(Get(r, "value"))); }
         catch {} return fallback;
     }
     internal static void SaveSetting(string key, object value) { Command("script.settings.save", Map("section", "Navy", "key", key, "value", Json.Serialize(value)), 8000); }

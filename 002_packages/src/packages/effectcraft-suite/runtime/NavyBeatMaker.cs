@@ -130,7 +130,7 @@ static class NavyBeatMaker
             { Cancel(old); if (old.Process == null) Clean(old); jobs.Remove(old.Id); }
             if (action == "new")
             {
-                if (jobs.Count >= 2) throw new IOException("Another audio analysis is active. Cancel it first.");
+                if (jobs.Values.Any(j => j.State == "allocated" || j.State == "running")) throw new IOException("Another audio analysis is active. Cancel it first.");
                 Job job = new Job { Id = Guid.NewGuid().ToString("N") };
                 job.Folder = Path.Combine(temporaryRoot, job.Id);
                 Directory.CreateDirectory(job.Folder);
@@ -228,6 +228,7 @@ static class NavyBeatMaker
         try
         {
             while (true) using (TcpClient client = listener.AcceptTcpClient())
+            try
             {
                 client.ReceiveTimeout = 2000;
                 using (NetworkStream stream = client.GetStream()) using (StreamReader reader = new StreamReader(stream, Encoding.UTF8, false, 4096, true))
@@ -235,6 +236,7 @@ static class NavyBeatMaker
                     string line = reader.ReadLine(); if (line != null && line.Length <= 4096) Reply(line, stream);
                 }
             }
+            catch (IOException) { }
         }
         finally { listener.Stop(); StopAll(); }
     }
