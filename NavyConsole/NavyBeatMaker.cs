@@ -57,9 +57,9 @@ static class NavyBeatMaker
                             "title", NavyConsole.Get(item, "label"));
                 }
                 viewports = next;
-                string[] designers;
-                lock (layoutLock) designers = watched.ToArray();
-                foreach (string id in designers)
+                string[] windows;
+                lock (layoutLock) windows = watched.ToArray();
+                foreach (string id in windows)
                 {
                     object viewport;
                     if (next.TryGetValue(id, out viewport))
@@ -202,9 +202,9 @@ static class NavyBeatMaker
         finally { lock (job) job.Process = null; Clean(job); }
     }
 
-    internal static string AudioScript(long id, long layer, double start, double end, string audioPath)
+    internal static string AudioScript(long comp, long layer, double start, double end, string audioPath)
     {
-        return "(function(){var c=app.project.activeItem;if(!c||c.id!==" + id + ")throw new Error('Composition changed');if(c.workAreaDuration<=0||c.workAreaDuration>600||c.workAreaDuration*c.frameRate>72000)throw new Error('Work area is too long');var target=null;for(var j=1;j<=c.numLayers;j++){var a=c.layer(j);a.solo=false;a.audioEnabled=a.id===" + layer + ";if(a.id===" + layer + ")target=a;}if(!target)throw new Error('Song layer missing');c.workAreaStart=" + start.ToString(CultureInfo.InvariantCulture) + ";c.workAreaDuration=" + (end - start).ToString(CultureInfo.InvariantCulture) + ";var queue=app.run('renderQueue.list',{}).items;for(var i=queue.length-1;i>=0;i--)app.run('renderQueue.remove',{index:i+1});app.run('renderQueue.add',{format:'wav',output:" + NavyConsole.Json.Serialize(audioPath) + ",timeSpan:'workArea',sampleRate:22050,audioChannels:'mono',audioFormat:'16'});app.run('renderQueue.render',{wait:true});return 'ok';})()";
+        return "(function(){var c=app.project.activeItem;if(!c||c.id!==" + comp + ")throw new Error('Composition changed');if(c.workAreaDuration<=0||c.workAreaDuration>600||c.workAreaDuration*c.frameRate>72000)throw new Error('Work area is too long');var target=null;for(var j=1;j<=c.numLayers;j++){var a=c.layer(j);a.solo=false;a.audioEnabled=a.id===" + layer + ";if(a.id===" + layer + ")target=a;}if(!target)throw new Error('Song layer missing');c.workAreaStart=" + start.ToString(CultureInfo.InvariantCulture) + ";c.workAreaDuration=" + (end - start).ToString(CultureInfo.InvariantCulture) + ";var queue=app.run('renderQueue.list',{}).items;for(var i=queue.length-1;i>=0;i--)app.run('renderQueue.remove',{index:i+1});app.run('renderQueue.add',{format:'wav',output:" + NavyConsole.Json.Serialize(audioPath) + ",timeSpan:'workArea',sampleRate:22050,audioChannels:'mono',audioFormat:'16'});app.run('renderQueue.render',{wait:true});return 'ok';})()";
     }
 
     internal static string Quote(string s) { StringBuilder b = new StringBuilder("\""); int slashes = 0; foreach (char c in s) { if (c == '\\') { slashes++; continue; } if (c == '"') { b.Append('\\', slashes * 2 + 1); b.Append(c); } else { b.Append('\\', slashes); b.Append(c); } slashes = 0; } b.Append('\\', slashes * 2); return b.Append('"').ToString(); }

@@ -5,55 +5,55 @@ using System.Linq;
 
 internal static class NavyRhythm {
   internal static object Analyze(string path, double start, Func<bool> cancelled) {
-    float[] f;
-    int g;
+    float[] audio;
+    int rate;
     using(var r = new BinaryReader(File.OpenRead(path))) {
       if(new string(r.ReadChars(4)) != "RIFF") throw new IOException("Invalid analysis WAV.");
       r.ReadInt32();
       if(new string(r.ReadChars(4)) != "WAVE") throw new IOException("Invalid analysis WAV.");
-      int ch=0,bits=0,fmt=0,codec=0; byte[] data=null;
+      int ch=0,bits=0,sampleRate=0,codec=0; byte[] data=null;
       while(r.BaseStream.Position + 8 <= r.BaseStream.Length) {
         string id=new string(r.ReadChars(4));
         int len=r.ReadInt32();
         if(len < 0 || r.BaseStream.Position + len > r.BaseStream.Length) throw new IOException("Truncated analysis WAV.");
         long next=r.BaseStream.Position + len + (len & 1);
         if(id=="fmt ") {
-          codec=r.ReadInt16(); ch=r.ReadInt16(); fmt=r.ReadInt32(); r.ReadInt32(); r.ReadInt16(); bits=r.ReadInt16();
+          codec=r.ReadInt16(); ch=r.ReadInt16(); sampleRate=r.ReadInt32(); r.ReadInt32(); r.ReadInt16(); bits=r.ReadInt16();
         } else if(id=="data") data=r.ReadBytes(len);
         r.BaseStream.Position=next;
       }
-      if(codec!=1||bits!=16||ch<1||ch>2||fmt<8000||data==null) throw new IOException("Expected 16-bit analysis audio.");
-      f=new float[data.Length/(2*ch)];
-      for(int i=0;i<f.Length;i++){double s=0;for(int c=0;c<ch;c++)s+=BitConverter.ToInt16(data,(i*ch+c)*2)/32768d;f[i]=(float)(s/ch);}
-      g=fmt;
+      if(codec!=1||bits!=16||ch<1||ch>2||sampleRate<8000||data==null) throw new IOException("Expected 16-bit analysis audio.");
+      audio=new float[data.Length/(2*ch)];
+      for(int i=0;i<audio.Length;i++){double s=0;for(int c=0;c<ch;c++)s+=BitConverter.ToInt16(data,(i*ch+c)*2)/32768d;audio[i]=(float)(s/ch);}
+      rate=sampleRate;
     }
-    int hop=Math.Max(1,g/100),frames=(f.Length+hop-1)/hop;double step=hop/(double)g;
-    double[,] spec=new double[frames,3];double[] rms=new double[frames];
+    int hop=Math.Max(1,rate/100),frames=(audio.Length+hop-1)/hop;double step=hop/(double)rate;
+    double[,] bands=new double[frames,3];double[] rms=new double[frames];
     double a1=0,a2=0,a3=0,a4=0,a5=0,hp=0;
-    double k1=1-Math.Exp(-2*Math.PI*180d/g),k2=1-Math.Exp(-2*Math.PI*2200d/g),k3=1-Math.Exp(-2*Math.PI*25d/g);
-    for(int i=0;i<f.Length;i++){if(i%g==0&&cancelled()) throw new OperationCanceledException();double x=f[i];
+    double k1=1-Math.Exp(-2*Math.PI*180d/rate),k2=1-Math.Exp(-2*Math.PI*2200d/rate),k3=1-Math.Exp(-2*Math.PI*25d/rate);
+    for(int i=0;i<audio.Length;i++){if(i%rate==0&&cancelled()) throw new OperationCanceledException();double x=audio[i];
       hp += k3*(x-hp);x-=hp;a1+=k1*(x-a1);a2+=k1*(a1-a2);a3+=k1*(a2-a3);a4+=k1*(a3-a4);a5+=k2*(x-a5);int m=i/hop;
-      spec[m,0]+=a4*a4;spec[m,1]+=(a5-a1)*(a5-a1);spec[m,2]+=(x-a5)*(x-a5);rms[m]+=x*x;}
-    double[] flux=new double[frames];for(int i=0;i<frames;i++)flux[i]=Math.Sqrt(spec[i,0]/hop);
-    Array.Sort(flux);double dr=frames>0?(flux[(int)((frames-1)*.9)]-flux[(int)((frames-1)*.1)])/Math.Max(1e-9,flux[(int)((frames-1)*.9)]):0;
-    double[] m2=new double[frames];double[] prev=new double[3];for(int i=0;i<frames;i++)for(int b=0;b<3;b++){
-      double v=Math.Log(1+100*Math.Sqrt(spec[i,b]/hop)),d=Math.Max(0,v-prev[b]);prev[b]=v;m2[i]+=d*(b==0?3:b==1?.15:.03);
+      bands[m,0]+=a4*a4;bands[m,1]+=(a5-a1)*(a5-a1);bands[m,2]+=(x-a5)*(x-a5);rms[m]+=x*x;}
+    double[] levels=new double[frames];for(int i=0;i<frames;i++)levels[i]=Math.Sqrt(bands[i,0]/hop);
+    Array.Sort(levels);double range=frames>0?(levels[(int)((frames-1)*.9)]-levels[(int)((frames-1)*.1)])/Math.Max(1e-9,levels[(int)((frames-1)*.9)]):0;
+    double[] novelty=new double[frames];double[] prev=new double[3];for(int i=0;i<frames;i++)for(int b=0;b<3;b++){
+      double v=Math.Log(1+100*Math.Sqrt(bands[i,b]/hop)),d=Math.Max(0,v-prev[b]);prev[b]=v;novelty[i]+=d*(b==0?3:b==1?.15:.03);
     }
-    double[] pref=new double[frames+1];for(int i=0;i<frames;i++)pref[i+1]=pref[i]+m2[i];
-    for(int i=0;i<frames;i++){int lo=Math.Max(0,i-20),hi=Math.Min(frames,i+21);double local=.6*(pref[hi]-pref[lo])/(hi-lo);m2[i]=Math.Max(0,m2[i]-local);}
-    double[] sd=m2.Where(x=>x>1e-8).OrderBy(x=>x).ToArray();double p90=sd.Length>0?sd[(int)((sd.Length-1)*.9)]:0;
-    if(p90>0)for(int i=0;i<frames;i++)m2[i]=Math.Min(2,m2[i]/p90);
-    var samples=new List<object>();int dec=Math.Max(1,(int)Math.Round(1/(60*step)));
-    for(int i=0;i<frames;i+=dec) samples.Add(new object[]{start+i*step,Math.Sqrt(rms[i]/hop)*100});
+    double[] prefix=new double[frames+1];for(int i=0;i<frames;i++)prefix[i+1]=prefix[i]+novelty[i];
+    for(int i=0;i<frames;i++){int lo=Math.Max(0,i-20),hi=Math.Min(frames,i+21);double local=.6*(prefix[hi]-prefix[lo])/(hi-lo);novelty[i]=Math.Max(0,novelty[i]-local);}
+    double[] sorted=novelty.Where(x=>x>1e-8).OrderBy(x=>x).ToArray();double p90=sorted.Length>0?sorted[(int)((sorted.Length-1)*.9)]:0;
+    if(p90>0)for(int i=0;i<frames;i++)novelty[i]=Math.Min(2,novelty[i]/p90);
+    var samples=new List<object>();int decimation=Math.Max(1,(int)Math.Round(1/(60*step)));
+    for(int i=0;i<frames;i+=decimation) samples.Add(new object[]{start+i*step,Math.Sqrt(rms[i]/hop)*100});
     var onsets=new List<int>();
-    for(int i=1;i<frames-1;i++){ if(m2[i]>.12&&m2[i]>=m2[i-1]&&m2[i]>m2[i+1])onsets.Add(i);}
-    if(frames<100||onsets.Count<3||p90<.005||dr<.1)
+    for(int i=1;i<frames-1;i++){ if(novelty[i]>.12&&novelty[i]>=novelty[i-1]&&novelty[i]>novelty[i+1])onsets.Add(i);}
+    if(frames<100||onsets.Count<3||p90<.005||range<.1)
       return NavyConsole.Map("samples",samples,"onsets",new object[0],"beats",new object[0],"bpm",0,"offset",0,"confidence",0);
     int min=(int)Math.Floor(60/(200*step)),max=(int)Math.Ceiling(60/(60*step));
     double[] acf=new double[max*4+2];
     for(int l=min;l<acf.Length&&l<frames/2;l++){
       double ac=0,aa=0,bb=0;
-      for(int i=l;i<frames;i++){double x=m2[i],y=m2[i-l];ac+=x*y;aa+=x*x;bb+=y*y;}
+      for(int i=l;i<frames;i++){double x=novelty[i],y=novelty[i-l];ac+=x*y;aa+=x*x;bb+=y*y;}
       acf[l]=ac/Math.Sqrt(Math.Max(1e-12,aa*bb));
     }
     double score=-1,bpm=0;int lag=0;
@@ -66,25 +66,25 @@ internal static class NavyRhythm {
     double phase=0,beatLock=-1,hint=bpm;int stride=Math.Max(1,onsets.Count/2000);
     for(int pass=0;pass<2;pass++){
       double bestScore=-1;
-      var lo=pass==0?60.0:Math.Max(60.0,hint-.4);var hi=pass==0?200.0:Math.Min(200.0,hint+.4);var ct=pass==0?.2:.005;
-      for(double cand=lo;cand<=hi;cand+=ct){
-        double interval=60/cand,re2=0,im2=0,weight=0;
-        for(int n=0;n<onsets.Count;n+=pass==0?1:stride){int i=onsets[n];if(pass==0&&i*step>30)break;double strength=m2[i],angle=(i*step)/interval*2*Math.PI;re2+=strength*Math.Cos(angle);im2+=strength*Math.Sin(angle);weight+=strength;}
-        double phaseLock=Math.Sqrt(re2*re2+im2*im2)/Math.Max(1e-12,weight);
+      var lo=pass==0?60.0:Math.Max(60.0,hint-.4);var hi=pass==0?200.0:Math.Min(200.0,hint+.4);var increment=pass==0?.2:.005;
+      for(double cand=lo;cand<=hi;cand+=increment){
+        double interval=60/cand,re=0,im=0,weight=0;
+        for(int n=0;n<onsets.Count;n+=pass==0?1:stride){int i=onsets[n];if(pass==0&&i*step>30)break;double strength=novelty[i],angle=(i*step)/interval*2*Math.PI;re+=strength*Math.Cos(angle);im+=strength*Math.Sin(angle);weight+=strength;}
+        double phaseLock=Math.Sqrt(re*re+im*im)/Math.Max(1e-12,weight);
         int coarseLag=(int)Math.Round(interval/step);
         double scoreCand=.85*phaseLock+.15*acf[Math.Min(acf.Length-1,coarseLag)];if(cand>170)scoreCand*=.97;
-        if(scoreCand>bestScore){bestScore=scoreCand;beatLock=phaseLock;bpm=cand;phase=Math.Atan2(im2,re2)/(2*Math.PI);lag=coarseLag;}
+        if(scoreCand>bestScore){bestScore=scoreCand;beatLock=phaseLock;bpm=cand;phase=Math.Atan2(im,re)/(2*Math.PI);lag=coarseLag;}
       }
       hint=bpm;
     }
     bpm=Math.Round(bpm,2);
-    double interval2=60/bpm;if(phase<0)phase+=1;double off=phase*interval2;if(interval2-off<step*.75)off=0;
+    double beatInterval=60/bpm;if(phase<0)phase+=1;double offset=phase*beatInterval;if(beatInterval-offset<step*.75)offset=0;
     var beats=new List<double>();
     double matched=0,tested=0;
-    for(double t=off;t<frames*step;t+=interval2){
-      int center=(int)Math.Round(t/step);int radius=Math.Max(1,(int)Math.Round(Math.Min(.06,interval2*.12)/step));int at=center;double val=0;
+    for(double t=offset;t<frames*step;t+=beatInterval){
+      int center=(int)Math.Round(t/step);int radius=Math.Max(1,(int)Math.Round(Math.Min(.06,beatInterval*.12)/step));int at=center;double val=0;
       for(int i=Math.Max(1,center-radius);i<Math.Min(frames-1,center+radius+1);i++){
-        double v=m2[i]*Math.Exp(-.5*Math.Pow((i-center)/(double)radius,2));
+        double v=novelty[i]*Math.Exp(-.5*Math.Pow((i-center)/(double)radius,2));
         if(v>val){val=v;at=i;}
       }
       if(val>.18)matched++;tested++;
@@ -93,6 +93,6 @@ internal static class NavyRhythm {
     double hit=matched/Math.Max(1.0,tested);
     int confidence=(int)Math.Round(100*Math.Min(1,Math.Max(0,.45*beatLock+.35*hit+.2*Math.Min(1,acf[lag]))));
     if(frames*step<8)confidence=Math.Min(confidence,75);
-    return NavyConsole.Map("samples",samples,"onsets",onsets.Select(i=>new double[]{start+i*step,m2[i]}).ToArray(),"beats",beats,"bpm",bpm,"offset",Math.Round(off*1000),"confidence",confidence);
+    return NavyConsole.Map("samples",samples,"onsets",onsets.Select(i=>new double[]{start+i*step,novelty[i]}).ToArray(),"beats",beats,"bpm",bpm,"offset",Math.Round(offset*1000),"confidence",confidence);
   }
 }
