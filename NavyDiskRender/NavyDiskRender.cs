@@ -451,7 +451,7 @@ internal static class NavyDiskRender
         Label status = label("MAX SPEED uses all CPU workers and your measured project profile when available. Quality settings stay unchanged.", 24, 388, 602, 50, false);
         Label resources = label("", 24, 442, 602, 20, true);
         Button start = new Button { Text = "Start Disk Render", Left = 345, Top = 484, Width = 165, Height = 34 }; NavyTheme.Button(start, true); form.Controls.Add(start);
-        Button cancel = new Button { Text = "Cancel", Left = 520, Top = 484, Width = 106, Height = 34, Enabled = false }; NavyTheme.Button(cancel, false); cancel.Enabled = false; form.Controls.Add(cancel);
+        Button cancel = new Button { Text = "Cancel", Left = 520, Top = 484, Width = 106, Height = 34, Enabled = false }; NavyTheme.Button(cancel, false); form.Controls.Add(cancel);
         Button resume = new Button { Text = "Resume saved job...", Left = 24, Top = 484, Width = 190, Height = 34 }; NavyTheme.Button(resume, false); form.Controls.Add(resume);
         bool busy = false; string resumeFolder = null;
         Stopwatch clock = new Stopwatch();

@@ -54,7 +54,7 @@ class NavySetup
     }
     static string ConsoleExe { get { return SafePath("Navy/NavyConsole.exe"); } }
     static bool NormalTarget {
-        get { string a = Path.GetFullPath(Root).TrimEnd('\\','/'), d = Path.GetFullPath(DefaultRoot).TrimEnd('\\','/'); return String.Equals(a, d, StringComparison.OrdinalIgnoreCase); }
+        get { string target = Path.GetFullPath(Root).TrimEnd('\\','/'), standard = Path.GetFullPath(DefaultRoot).TrimEnd('\\','/'); return String.Equals(target, standard, StringComparison.OrdinalIgnoreCase); }
     }
     static string MenuLink { get { return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.StartMenu), "Programs", "Navy Console.lnk"); } }
     static string BoostLink { get { return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.StartMenu), "Programs", "Navy Render Boost.lnk"); } }
@@ -154,8 +154,7 @@ class NavySetup
         byte[] oldOwnership = File.Exists(ownershipPath) ? File.ReadAllBytes(ownershipPath) : null;
         byte[] oldComponents = File.Exists(ComponentState) ? File.ReadAllBytes(ComponentState) : null;
         try {
-        string ownerPath = SafePath("Navy/installed-files.tsv");
-        if (File.Exists(ownerPath)) foreach (string line in File.ReadAllLines(ownerPath)) {
+        if (File.Exists(ownershipPath)) foreach (string line in File.ReadAllLines(ownershipPath)) {
             string[] fields = line.Split('\t');
             if (fields.Length != 2 || Included(fields[0])) continue;
             string path = SafePath(fields[0]);
@@ -179,7 +178,7 @@ class NavySetup
             if (File.Exists(temp)) File.Delete(temp);
             written.Add(dest); ownership.Add(file.Key + "\t" + Hash(file.Value));
         }
-        string packageOwnership = SafePath("Navy/installed-files.tsv"); File.WriteAllLines(packageOwnership, ownership, Encoding.UTF8);
+        File.WriteAllLines(ownershipPath, ownership, Encoding.UTF8);
         File.WriteAllLines(ComponentState, new List<string>(Components).ToArray());
         string helper = SafePath("Navy/Navy Setup.exe");
         if (!String.Equals(Assembly.GetExecutingAssembly().Location, helper, StringComparison.OrdinalIgnoreCase)) File.Copy(Assembly.GetExecutingAssembly().Location, helper, true);
