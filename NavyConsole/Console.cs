@@ -163,10 +163,9 @@ internal static class NavyConsole
             ContextMenuStrip menu = new ContextMenuStrip { BackColor = NavyTheme.Surface, ForeColor = NavyTheme.Text, ShowImageMargin = false };
             foreach (int filter in new [] { 0, 1, 2 })
             {
-                int captured = filter;
                 ToolStripMenuItem item = new ToolStripMenuItem(filter == 1 ? "Effects" : filter == 2 ? "Presets" : "Effects + presets");
                 item.Checked = scope == filter;
-                item.Click += delegate { scope = captured; Filter(); };
+                item.Click += delegate { scope = filter; Filter(); };
                 menu.Items.Add(item);
             }
             menu.Items.Add(new ToolStripSeparator());
@@ -536,7 +535,7 @@ internal static class NavyConsole
 
     internal static JavaScriptSerializer Json { get { return new JavaScriptSerializer { MaxJsonLength = 4 * 1024 * 1024 }; } }
     internal static Dictionary<string, object> Obj(object value) { return value as Dictionary<string, object> ?? new Dictionary<string, object>(); }
-    internal static IEnumerable<object> Items(object value) { object[] a = value as object[]; return a ?? (IEnumerable<object>)((value as ArrayList) == null ? new object[0] : ((ArrayList)value).ToArray()); }
+    internal static IEnumerable<object> Items(object value) { object[] a = value as object[]; return a ?? ((value as ArrayList) == null ? new object[0] : ((ArrayList)value).ToArray()); }
     internal static object Get(object value, string key) { object item; return Obj(value).TryGetValue(key, out item) ? item : null; }
     internal static string Str(object value) { return value == null ? "" : Convert.ToString(value); }
     internal static Dictionary<string, object> Map(params object[] pairs)
